@@ -48,7 +48,7 @@ public static class CodexUsageParser
                 var horizon = Number(w, "limit_window_seconds") ?? fallbackSeconds;
                 // The kind comes from the window length, not the field name, so a primary window
                 // of 604,800 s is classed Weekly.
-                var kind = horizon <= 86_400 ? UsageWindowKind.FiveHour : UsageWindowKind.Weekly;
+                var kind = horizon <= 86_400 ? UsageWindowKind.Session : UsageWindowKind.Weekly;
                 // When both windows classify as the same kind, the first one wins.
                 if (windows.Any(x => x.Kind == kind)) continue;
 
