@@ -88,15 +88,15 @@ public partial class App : Application
     {
         try
         {
-            var appInstance = Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
+            var appInstance = global::Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
 
             // Windows' own sign-in relaunch is the one launch that passes nothing at all: no
             // argument, and no record to read back. This flag is the only thing that tells it apart
             // from an ordinary start, so the next lines cannot be moved in front of it.
-            if (appInstance is Windows.ApplicationModel.Activation.IStartupTaskActivatedEventArgs)
+            if (appInstance is global::Windows.ApplicationModel.Activation.IStartupTaskActivatedEventArgs)
                 return args.Append("--background").ToArray();
 
-            if (appInstance is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocol)
+            if (appInstance is global::Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocol)
                 return args.Append(protocol.Uri.AbsoluteUri).ToArray();
         }
         catch (Exception) { } // not running with a package identity (loose build): nothing to read

@@ -263,7 +263,7 @@ sealed class AppController : IDisposable
             var pending = SignIn.ProfilesAwaitingSignIn(Services.Store.Load(), DateTime.Now)
                 .Where(w => !SignIn.SignedInSince(w.Profile.DataDirectory, w.StartedAt));
             // Routed ones are quiet; they are being handed straight to that profile.
-            warn = _regularClaudeWarning.NewSignInStarts(routed: false, pending);
+            warn = _regularClaudeWarning.NewSignInStarts(routerActive: false, pending);
         }
         catch (Exception ex) { Log.Write("sign-in watch: " + ex.Message); return; }
         if (warn.Count > 0)

@@ -2,7 +2,7 @@ namespace SessionsPro.App;
 
 using System.Linq;
 using System.Windows;
-using SessionsPro.Core.SignIn;
+using static SessionsPro.Core.SignIn;
 
 // Shown when a Claude sign-in link arrives but more than one sign-in is in progress, and there is
 // no way to tell which waiting Claude it belongs to. So the application asks instead of guessing.

@@ -822,7 +822,7 @@ public partial class MainWindow : Window
         {
             // Deletes the parent of the data folder, which is the whole profile folder. Failures
             // are logged and the profile is still removed from the list.
-            Directory.Delete(Path.GetDirectoryName(profile.DataDirectory)!, recursive: true);
+            Directory.Delete(System.IO.Path.GetDirectoryName(profile.DataDirectory)!, recursive: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
