@@ -52,7 +52,9 @@ sealed class TrayIcon : IDisposable
         _icon.Text = text.Length > 127 ? text[..126] + "…" : text;
     }
 
-    public void Notify(string title, string text) => _icon.ShowBalloonTip(10_000, title, text, ToolTipIcon.Info);
+    /// <summary>A balloon notification; Windows refuses one with no text, so the title stands in.</summary>
+    public void Notify(string title, string text) =>
+        _icon.ShowBalloonTip(10_000, title, string.IsNullOrWhiteSpace(text) ? title : text, ToolTipIcon.Info);
 
     public void Dispose()
     {
