@@ -14,7 +14,7 @@ public static class ProfileColors
         ProfileColor.Lime => "#65A30D",
         ProfileColor.Crimson => "#B91C1C",
         ProfileColor.Brown => "#92400E",
-        ProfileColor.Clay => "#C2410C",
+        ProfileColor.Clay => "#B9785A",
         ProfileColor.Gold => "#CA8A04",
         _ => throw new ArgumentOutOfRangeException(nameof(color)),
     };
