@@ -229,7 +229,7 @@ sealed class UsageController : IDisposable
     private void ForgetDeleted(List<Profile> profiles)
     {
         var gone = _snapshots.Keys.Concat(_states.Keys)
-            .Concat(_alerts.FiredKeys.Select(k => Guid.TryParse(k.Split('|')[0], out var id) ? id : Guid.Empty))
+            .Concat(_alerts.FiredKeys.Select(k => Guid.TryParse(k.Split('|')[0], out var id) ? id : (Guid?)null).OfType<Guid>())
             .Where(id => profiles.All(p => p.Id != id))
             .ToHashSet();
         if (gone.Count == 0) return;
