@@ -486,7 +486,7 @@ sealed class AppController : IDisposable
         }
     }
 
-    public void Notify(string title, string text) => _tray?.Notify(title, text);
+    public void Notify(string title, string text, Uri? url = null) => _tray?.Notify(title, text, url);
 
     /// <summary>
     /// Quits the app from the tray, closing the running profiles first when the preview is over

@@ -89,8 +89,12 @@ sealed class LicenseController(AppServices services)
             }
 
             var access = Access;
+            // The watcher keeps the preview in force if the tray app quits before it is over.
             if (access is Access.NotStarted && StartPreviewOnceSignedIn(services, services.Store.Load()))
+            {
                 access = Access;
+                PreviewWatcher.Start(services);
+            }
             // Once the preview is on, the server's start is read once, so a reinstall doesn't restart it.
             if (access is Access.Evaluating or Access.Expired && !_evaluationRead)
             {
@@ -112,6 +116,8 @@ sealed class LicenseController(AppServices services)
                 if (!countingDown && !_closed)
                 {
                     _closed = true;
+                    // The paywall and the licence tile show that the countdown has ended.
+                    Changed?.Invoke();
                     if (_ranOutThisRun) CloseEverything?.Invoke();
                     else CloseProfiles?.Invoke();
                 }
@@ -349,6 +355,6 @@ sealed class LicenseController(AppServices services)
         }
     }
 
-    private static void OpenInBrowser(Uri url) =>
+    internal static void OpenInBrowser(Uri url) =>
         Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true })?.Dispose();
 }

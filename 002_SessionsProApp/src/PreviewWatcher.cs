@@ -16,6 +16,8 @@ static class PreviewWatcher
     private const string MutexName = @"Local\SessionsProForClaude.PreviewWatcher";
 
     private static readonly TimeSpan CheckEvery = TimeSpan.FromSeconds(5);
+    /// <summary>A profile just opened shows its window only a few seconds after its start, so nothing running means nothing to watch only after this.</summary>
+    private static readonly TimeSpan StartGrace = TimeSpan.FromMinutes(1);
 
     /// <summary>Starts the watcher unless this PC is licensed or one is already running.</summary>
     public static void Start(AppServices services)
@@ -42,6 +44,7 @@ static class PreviewWatcher
         using var mutex = new Mutex(true, MutexName, out var first);
         if (!first) return;
         Log.Write("preview watcher: started");
+        var started = DateTime.UtcNow;
         while (true)
         {
             // Fresh every time, so what the tray app writes meanwhile is seen.
@@ -51,7 +54,7 @@ static class PreviewWatcher
             {
                 case Access.Licensed:
                     return;
-                case Access.NotStarted when running.Count == 0:
+                case Access.NotStarted when running.Count == 0 && DateTime.UtcNow - started > StartGrace:
                     return;
                 case Access.NotStarted:
                     LicenseController.StartPreviewOnceSignedIn(services, running);

@@ -25,7 +25,7 @@ static class StartupRegistration
         {
             return (await StartupTask.GetAsync(TaskId)).State switch
             {
-                StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy => true,
+                StartupTaskState.Enabled => true,
                 StartupTaskState.Disabled or StartupTaskState.DisabledByUser => false,
                 _ => null,
             };

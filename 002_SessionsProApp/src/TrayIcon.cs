@@ -18,6 +18,8 @@ sealed class TrayIcon : IDisposable
     // The badge shown now, disposed when another replaces it; null shows the neutral icon.
     private Icon? _badge;
     private Profile? _active;
+    // Where a click on the last notification leads; null for one that leads nowhere.
+    private Uri? _noticeUrl;
 
     public TrayIcon(AppController app)
     {
@@ -26,6 +28,10 @@ sealed class TrayIcon : IDisposable
         _icon.MouseClick += (_, e) =>
         {
             if (e.Button == MouseButtons.Left) _app.OpenPrimary();
+        };
+        _icon.BalloonTipClicked += (_, _) =>
+        {
+            if (_noticeUrl is { } url) LicenseController.OpenInBrowser(url);
         };
         _app.ProfilesChanged += OnProfilesChanged;
         BuildMenu();
@@ -52,9 +58,15 @@ sealed class TrayIcon : IDisposable
         _icon.Text = text.Length > 127 ? text[..126] + "…" : text;
     }
 
-    /// <summary>A balloon notification; Windows refuses one with no text, so the title stands in.</summary>
-    public void Notify(string title, string text) =>
+    /// <summary>
+    /// A balloon notification, opening <paramref name="url"/> when clicked; Windows refuses one with
+    /// no text, so the title stands in.
+    /// </summary>
+    public void Notify(string title, string text, Uri? url = null)
+    {
+        _noticeUrl = url;
         _icon.ShowBalloonTip(10_000, title, string.IsNullOrWhiteSpace(text) ? title : text, ToolTipIcon.Info);
+    }
 
     public void Dispose()
     {

@@ -39,7 +39,9 @@ sealed class UpdateController(AppController app, AppServices services)
             if (!Version.TryParse(services.AppVersion, out var current) || latest <= current) return;
             if (File.Exists(NotifiedFile) && File.ReadAllText(NotifiedFile).Trim() == manifest.Version) return;
 
-            app.Notify($"Sessions Pro {manifest.Version} is available", manifest.Notes ?? "");
+            // Clicking the notice opens the installer's page.
+            app.Notify($"Sessions Pro {manifest.Version} is available", manifest.Notes ?? "",
+                Uri.TryCreate(manifest.Url, UriKind.Absolute, out var url) ? url : null);
             AtomicFile.WriteAllText(NotifiedFile, manifest.Version);
         }
         catch (Exception ex)

@@ -120,11 +120,12 @@ sealed class UsageController : IDisposable
 
     /// <summary>
     /// The last figures for <paramref name="p"/>; a profile with no Claude Code sign-in reads as signed
-    /// out without asking anyone; null until the first answer.
+    /// out, whatever figures were kept, without asking anyone; null until the first answer.
     /// </summary>
     public UsageSnapshot? Snapshot(Profile p) =>
-        _snapshots.GetValueOrDefault(p.Id)
-        ?? (HasSignIn(p) ? null : new UsageSnapshot(p.Id, [], UsageStatus.SignedOut, default, Source: UsageSource.ClaudeCode));
+        HasSignIn(p)
+            ? _snapshots.GetValueOrDefault(p.Id)
+            : new UsageSnapshot(p.Id, [], UsageStatus.SignedOut, default, Source: UsageSource.ClaudeCode);
 
     public string Line(Profile p) => UsageFormat.Line(Snapshot(p), IsLocked(p), DateTimeOffset.UtcNow) ?? "";
 
@@ -146,17 +147,25 @@ sealed class UsageController : IDisposable
         var profiles = _app.Services.Store.Load();
         var signedIn = profiles.Where(HasSignIn).ToList();
         var running = profiles.Where(ClaudeWindows.IsRunning).Select(p => p.Id).ToList();
-        var id = MeterProfile.Tray(_app.ForegroundProfile?.Id, running, signedIn.Select(p => p.Id).ToList());
-        return signedIn.FirstOrDefault(p => p.Id == id) is { } picked ? $"{picked.DisplayName}: {Line(picked)}" : null;
+        var id = _app.License.IsLicensed
+            ? MeterProfile.Tray(_app.ForegroundProfile?.Id, running, signedIn.Select(p => p.Id).ToList())
+            : MeterOnlyId(profiles);
+        return signedIn.FirstOrDefault(p => p.Id == id) is { } picked && Line(picked) is { Length: > 0 } line
+            ? $"{picked.DisplayName}: {line}"
+            : null;
     }
 
     private static bool HasSignIn(Profile p) =>
         File.Exists(Path.Combine(AppServices.ClaudeCodeFolder(p), ".credentials.json"));
 
+    /// <summary>A profile without a sign-in isn't locked but signed out.</summary>
     private bool IsLocked(Profile p, List<Profile> profiles) =>
-        !_app.License.IsLicensed
-        && MeterProfile.MeterOnly(_settings.MeterProfile, _app.ForegroundProfile?.Id,
-            profiles.Where(HasSignIn).Select(x => (x.Id, x.CreatedAt)).ToList()) != p.Id;
+        !_app.License.IsLicensed && HasSignIn(p) && MeterOnlyId(profiles) != p.Id;
+
+    /// <summary>The one profile metered without a licence.</summary>
+    private Guid? MeterOnlyId(List<Profile> profiles) =>
+        MeterProfile.MeterOnly(_settings.MeterProfile, _app.ForegroundProfile?.Id,
+            profiles.Where(HasSignIn).Select(x => (x.Id, x.CreatedAt)).ToList());
 
     private void Tick()
     {
@@ -215,7 +224,7 @@ sealed class UsageController : IDisposable
     {
         var others = profiles
             .Where(o => o.Id != p.Id && !IsLocked(o, profiles))
-            .Select(o => (o.DisplayName, _snapshots.GetValueOrDefault(o.Id)?.Session))
+            .Select(o => (o.DisplayName, Snapshot(o)?.Session))
             .Where(o => o.Session is not null)
             .Select(o => (Name: o.DisplayName, Remaining: 100 - o.Session!.UsedPercent))
             .ToList();
