@@ -16,7 +16,6 @@ public partial class PaywallWindow : Window
     {
         _app = app;
         InitializeComponent();
-        BuyButton.Content = $"Buy for {Pricing.Display}";
         DevicePackButton.Content = $"Add {LicenseClient.DevicePackSize} computers for {LicenseClient.DevicePackPrice}";
         _app.License.Changed += Refresh;
         // The controller outlives this window, so it stops calling in once the window is gone.

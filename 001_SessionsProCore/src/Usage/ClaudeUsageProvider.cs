@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.Json;
 
 namespace SessionsPro.Core.Usage;
@@ -90,26 +89,8 @@ public sealed class ClaudeUsageProvider
         try
         {
             var (status, body, contentType, retryAfter) = await _http.GetAsync(UsageUrl, headers, token).ConfigureAwait(false);
-            switch (status)
-            {
-                case 200:
-                    // A login page or an HTML error is not an answer.
-                    if ((contentType ?? "").Contains("html") || body.TrimStart().StartsWith('<'))
-                        return new ProviderResult(UsageStatus.Unavailable("Claude didn't answer with usage. Trying again later."));
-                    break;
-                case 401 or 403:
-                    return new ProviderResult(UsageStatus.Expired);
-                case 429:
-                    // Seconds only; an HTTP-date or junk falls back to the minimum wait.
-                    var wait = double.TryParse(retryAfter, NumberStyles.Float, CultureInfo.InvariantCulture, out var s)
-                        ? TimeSpan.FromSeconds(s)
-                        : PollingState.MinimumRetryAfter;
-                    return new ProviderResult(UsageStatus.Unavailable("Claude asked to check less often. Trying again later."),
-                        RetryAfter: wait);
-                default:
-                    return new ProviderResult(UsageStatus.Unavailable($"Claude's usage service isn't answering ({status})."));
-            }
-
+            if (ProviderResult.FromHttpStatus("Claude", status, body, contentType, retryAfter) is { } refused)
+                return refused;
             return new ProviderResult(UsageStatus.Ok, ClaudeUsageParser.Parse(body), credentials.Plan, ReadEmail(claudeConfigDir));
         }
         catch (ClaudeUsageParser.UnrecognizedException)

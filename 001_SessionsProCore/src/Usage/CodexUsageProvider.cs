@@ -135,29 +135,8 @@ public sealed class CodexUsageProvider
             // ConfigureAwait(false) keeps the continuation off the caller's synchronisation
             // context.
             var (status, body, contentType, retryAfter) = await _http.GetAsync(UsageUrl, headers, token).ConfigureAwait(false);
-            switch (status)
-            {
-                case 200:
-                    // A login page or an HTML error is not an answer.
-                    if ((contentType ?? "").Contains("html") || body.TrimStart().StartsWith('<'))
-                        return new ProviderResult(UsageStatus.Unavailable("ChatGPT didn't answer with usage. Trying again later."));
-                    break;
-                case 401 or 403:
-                    // Both refusal codes are treated as an expired sign-in, asking the user to
-                    // sign in again.
-                    return new ProviderResult(UsageStatus.Expired);
-                case 429:
-                    // Retry-After is read as seconds in invariant culture; an unparsable or
-                    // HTTP-date value falls back to the minimum wait.
-                    var wait = double.TryParse(retryAfter, System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out var s)
-                        ? TimeSpan.FromSeconds(s)
-                        : PollingState.MinimumRetryAfter;
-                    return new ProviderResult(UsageStatus.Unavailable("ChatGPT asked to check less often. Trying again later."),
-                        RetryAfter: wait);
-                default:
-                    return new ProviderResult(UsageStatus.Unavailable($"ChatGPT's usage service isn't answering ({status})."));
-            }
+            if (ProviderResult.FromHttpStatus("ChatGPT", status, body, contentType, retryAfter) is { } refused)
+                return refused;
 
             // Parse throws UnrecognizedException for any unknown answer, handled below as needing
             // an update.
