@@ -55,7 +55,7 @@ public static class ChatGPTImporter
                 // Each copy reports 0 to 1; with homeSize 30 and browserSize 70, the home's 0.5
                 // becomes 0.15 overall.
                 var r = DataMigration.Copy(codexHome, toCodexHome,
-                    progress == null ? null : new Progress<double>(v => progress.Report(v * homeSize / total)),
+                    progress == null ? null : new Relay(v => progress.Report(v * homeSize / total)),
                     cancel, CodexHomeSkippedFolders);
                 files += r.Files;
                 bytes += r.Bytes;
@@ -68,7 +68,7 @@ public static class ChatGPTImporter
                 // Reparse points are copied here but excluded from the size count only as
                 // DataMigration decides; the offset homeSize keeps this half after the first.
                 var r = DataMigration.Copy(browserData, toBrowserData,
-                    progress == null ? null : new Progress<double>(v => progress.Report((homeSize + v * browserSize) / total)),
+                    progress == null ? null : new Relay(v => progress.Report((homeSize + v * browserSize) / total)),
                     cancel, includeReparsePoints: true);
                 files += r.Files;
                 bytes += r.Bytes;
@@ -85,6 +85,13 @@ public static class ChatGPTImporter
 
         progress?.Report(1);
         return new Result(files, bytes, warnings);
+    }
+
+    /// <summary>Passes each report on at once, on the copying thread. A <see cref="Progress{T}"/>
+    /// would post it instead, so reports could land out of order and after the final 1.</summary>
+    private sealed class Relay(Action<double> report) : IProgress<double>
+    {
+        public void Report(double value) => report(value);
     }
 
     private static void TryDelete(string dir)

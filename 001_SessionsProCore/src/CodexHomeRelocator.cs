@@ -241,6 +241,9 @@ public static class CodexHomeRelocator
                 DataSource = path, Mode = SqliteOpenMode.ReadWrite, Pooling = false,
             }.ToString());
             db.Open();
+            // SQLite's own lower() folds only ASCII letters; this one folds as ToLowerInvariant
+            // does below, so a path with an accented capital, such as C:\Users\Émile, still matches.
+            db.CreateFunction("lower", (string? s) => s?.ToLowerInvariant());
             // Waits up to five seconds for another process's lock instead of failing at once.
             Exec(db, "PRAGMA busy_timeout = 5000");
             using var tx = db.BeginTransaction();

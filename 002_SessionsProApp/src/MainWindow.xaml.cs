@@ -742,6 +742,7 @@ public partial class MainWindow : Window
             // Remove the half-made profile folder.
             try { if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true); }
             catch (IOException) { /* left in place on purpose */ }
+            catch (UnauthorizedAccessException) { /* likewise */ }
             return false;
         }
         finally

@@ -146,22 +146,22 @@ public class FilesTests
     {
         using var t = new TempDir();
         var home = t["home"];
-        const string old = "/old/home";
-        t.Write("home/config.toml", "cwd = \"/old/home/project\"\nother = \"/old/homework\"\n");
-        t.Write("home/.codex-global-state.json", """{"/old/home":{"last":"/old/home/x"},"n":1}""");
+        const string old = "/old/Émile";
+        t.Write("home/config.toml", "cwd = \"/old/Émile/project\"\nother = \"/old/Émilework\"\n");
+        t.Write("home/.codex-global-state.json", """{"/old/Émile":{"last":"/old/Émile/x"},"n":1}""");
         var db = t["home/state_5.sqlite"];
         using (var c = new SqliteConnection($"Data Source={db};Pooling=False"))
         {
             c.Open();
             var cmd = c.CreateCommand();
-            cmd.CommandText = "CREATE TABLE threads(cwd TEXT); INSERT INTO threads VALUES ('/old/home/a'), ('/old/homer');";
+            cmd.CommandText = "CREATE TABLE threads(cwd TEXT); INSERT INTO threads VALUES ('/old/Émile/a'), ('/old/Émiler');";
             cmd.ExecuteNonQuery();
         }
 
         Assert.Empty(CodexHomeRelocator.Relocate(home, old));
 
         var full = Path.GetFullPath(home);
-        Assert.Equal($"cwd = \"{full}/project\"\nother = \"/old/homework\"\n", File.ReadAllText(t["home/config.toml"]));
+        Assert.Equal($"cwd = \"{full}/project\"\nother = \"/old/Émilework\"\n", File.ReadAllText(t["home/config.toml"]));
         Assert.Equal($$"""{"{{full}}":{"last":"{{full}}/x"},"n":1}""", File.ReadAllText(t["home/.codex-global-state.json"]));
         using var read = new SqliteConnection($"Data Source={db};Pooling=False");
         read.Open();
@@ -170,7 +170,7 @@ public class FilesTests
         using var rows = q.ExecuteReader();
         var values = new List<string>();
         while (rows.Read()) values.Add(rows.GetString(0));
-        Assert.Equal([full + "/a", "/old/homer"], values);
+        Assert.Equal([full + "/a", "/old/Émiler"], values);
     }
 
     [Fact]
