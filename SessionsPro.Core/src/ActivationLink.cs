@@ -18,13 +18,12 @@ public abstract record ActivationLink
     /// becomes <see cref="Activate"/>; anything else becomes <see cref="Show"/>. A malformed or unknown
     /// link never throws.</summary>
     public static ActivationLink Parse(string link) {
-        ActivationLink workAsync =
-             string.IsNullOrWhiteSpace(link) || !Uri.TryCreate(link.Trim(), UriKind.Absolute, out var inspect)
-             || !String.Equals(inspect.Scheme, Scheme, StringComparison.OrdinalIgnoreCase) ? new Show()
-           : string.Equals(inspect.Host,"computers-added",StringComparison.OrdinalIgnoreCase) ? new ComputersAdded()
-           : !Query(inspect.Query).TryGetValue("key", out var releaseAs) || releaseAs.Trim().Length == 0
-                                                                         ? new Show() : new Activate(releaseAs.Trim());
-        return workAsync;
+        return
+             string.IsNullOrWhiteSpace(link) || !Uri.TryCreate(link.Trim(), UriKind.Absolute, out var uri)
+             || !String.Equals(uri.Scheme, Scheme, StringComparison.OrdinalIgnoreCase) ? new Show()
+           : string.Equals(uri.Host,"computers-added",StringComparison.OrdinalIgnoreCase) ? new ComputersAdded()
+           : !Query(uri.Query).TryGetValue("key", out var key) || key.Trim().Length == 0
+                                                              ? new Show() : new Activate(key.Trim());
     }
 
     /// <summary>`a=b&amp;c=d` (and a leading `?`) → a key/value dictionary with OrdinalIgnoreCase keys;
