@@ -114,15 +114,15 @@ public sealed class UsageAlerts(
         DateTimeOffset now)
     {
         var windowName = window.Kind == UsageWindowKind.Session ? "session" : "weekly";
-        var parts = $"{profileName} has used {UsageFormat.Percent(window.UsedPercent)} of its {windowName} limit.";
+        var body = $"{profileName} has used {UsageFormat.Percent(window.UsedPercent)} of its {windowName} limit.";
         if (window.ResetsAt is { } date)
         {
-            parts += $" Resets in {UsageFormat.Countdown(date, now)}.";
+            body += $" Resets in {UsageFormat.Countdown(date, now)}.";
         }
         if (otherBest is { } other)
         {
-            parts += $" {other.Name} has {UsageFormat.Percent(other.Remaining)} left.";
+            body += $" {other.Name} has {UsageFormat.Percent(other.Remaining)} left.";
         }
-        return parts;
+        return body;
     }
 }

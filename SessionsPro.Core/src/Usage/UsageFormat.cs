@@ -8,18 +8,18 @@ public static class UsageFormat
 {
     public static string Countdown(DateTimeOffset date, DateTimeOffset now)
     {
-        // Despite its name this value holds whole minutes, rounded up and floored at zero; e.g.
-        // 124.2 minutes gives 125, shown as "2h 5m".
-        var seconds = Math.Max((int)Math.Ceiling((date - now).TotalMinutes), 0);
-        if (seconds < 60)
+        // Whole minutes, rounded up and floored at zero; e.g. 124.2 minutes gives 125, shown as
+        // "2h 5m".
+        var minutes = Math.Max((int)Math.Ceiling((date - now).TotalMinutes), 0);
+        if (minutes < 60)
         {
-            return $"{seconds} min";
+            return $"{minutes} min";
         }
-        var hours = seconds / 60;
+        var hours = minutes / 60;
         if (hours < 24)
         {
             // Days view drops leftover minutes: 1,530 minutes is 25 hours, shown as "1d 1h".
-            return seconds % 60 == 0 ? $"{hours}h" : $"{hours}h {seconds % 60}m";
+            return minutes % 60 == 0 ? $"{hours}h" : $"{hours}h {minutes % 60}m";
         }
         var days = hours / 24;
         return hours % 24 == 0 ? $"{days}d" : $"{days}d {hours % 24}h";
