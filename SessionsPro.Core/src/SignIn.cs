@@ -92,10 +92,8 @@ public static partial class SignIn
     /// </summary>
     public static Profile? ProfileAwaitingSignIn(IEnumerable<Profile> profiles, DateTime nowLocal)
     {
-        // The cast to the nullable record lets FirstOrDefault yield null on an empty list, so no
-        // candidates gives a null profile.
+        // No candidates gives a null profile.
         return ProfilesAwaitingSignIn(profiles, nowLocal)
-            .Select(w => (Waiting?)w)
             .FirstOrDefault()?.Profile;
     }
 
