@@ -13,9 +13,9 @@ public static class ClaudeCodeTerminal
     /// <summary>Reduces the profile name to letters, digits, '-', '.', '_' and single spaces, so it can’t
     /// break cmd’s parsing of the generated command line (`&amp;` becomes ` and `). An empty result becomes “Profile”.</summary>
     public static string SafeName(string name) {
-        var s0 = (name ?? "").Replace("&", " and ");
-        var builder = new System.Text.StringBuilder(s0.Length);
-        foreach (var ch in s0)
+        var spelledOut = (name ?? "").Replace("&", " and ");
+        var builder = new System.Text.StringBuilder(spelledOut.Length);
+        foreach (var ch in spelledOut)
             if (char.IsLetterOrDigit(ch) || (ch is '-' or '.' or '_')) builder.Append(ch);
             else if ((ch == ' ' || char.IsWhiteSpace(ch)) && builder.Length > 0 && builder[builder.Length - 1] != ' ') builder.Append(' ');
         var s = builder.ToString().Trim();

@@ -42,9 +42,8 @@ public sealed class ClaudeInstall
         var alias = System.IO.Path.Combine(localAppData, "Microsoft", "WindowsApps", AliasFileName);
         var packages = System.IO.Path.Combine(localAppData, "Packages");
         if (!System.IO.Directory.Exists(packages)) return null;
-        var candidates = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(
-            System.IO.Directory.GetDirectories(packages, "Claude_*"),
-            d => System.IO.Directory.Exists(System.IO.Path.Combine(d, "LocalCache", "Roaming", "Claude"))));
+        var candidates = System.IO.Directory.GetDirectories(packages, "Claude_*").OrderByDescending(
+            d => System.IO.Directory.Exists(System.IO.Path.Combine(d, "LocalCache", "Roaming", "Claude"))).ToList();
         return candidates.Count == 0 || !System.IO.File.Exists(alias) ? null
             : new ClaudeInstall(candidates[0], alias, appData, localAppData);
     }

@@ -15,15 +15,15 @@ public static class DataMigration
         if (!System.IO.Directory.Exists(source))
             throw new System.IO.DirectoryNotFoundException($"Claude’s data folder wasn’t found ({source}).");
         if (System.IO.Directory.Exists(destination)
-            && System.Linq.Enumerable.Any(System.IO.Directory.EnumerateFileSystemEntries(destination)))
+            && System.IO.Directory.EnumerateFileSystemEntries(destination).Any())
             throw new System.IO.IOException($"The profile folder already has files in it ({destination}).");
 
         // List everything first; if any folder can't be read, nothing is copied.
         var unreadable = new System.Collections.Generic.List<string>();
-        var files = System.Linq.Enumerable.ToList(Enumerate(source, unreadable));
+        var files = Enumerate(source, unreadable).ToList();
         if (unreadable.Count > 0)
             throw new System.IO.IOException("Some of Claude’s data couldn’t be read, so nothing was copied: "
-              + string.Join(", ", System.Linq.Enumerable.Take(unreadable, 3).Select(d => System.IO.Path.GetRelativePath(source, d)))
+              + string.Join(", ", unreadable.Take(3).Select(d => System.IO.Path.GetRelativePath(source, d)))
               + (unreadable.Count > 3 ? "…" : "") + ". Quit Claude and try again; your current Claude is unchanged.");
 
         var total = System.Math.Max(1L, files.Sum(f => f.Length));
@@ -31,9 +31,9 @@ public static class DataMigration
         foreach (var f in files) {
             cancel.ThrowIfCancellationRequested();
             var rel = System.IO.Path.GetRelativePath(source, f.FullName);
-            var out_ = System.IO.Path.Combine(destination, rel);
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(out_)!);
-            CopyShared(f.FullName, out_);
+            var target = System.IO.Path.Combine(destination, rel);
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+            CopyShared(f.FullName, target);
             copied += f.Length;
             progress?.Report((double)copied / total);
         }
