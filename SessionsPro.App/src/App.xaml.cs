@@ -33,7 +33,7 @@ public partial class App : Application
 
         // Local\ scopes the mutex to this Windows session. The first instance keeps the handle
         // until exit, so a later launch in the same session sees firstInstance false.
-        _mutex = new Mutex(true, @"Local\SessionsProForClaude.SingleInstance", out var firstInstance);
+        _mutex = new Mutex(true, SingleInstance.MutexName, out var firstInstance);
         if (!firstInstance)
         {
             // A second launch while the app is already running: hand the request to the running
@@ -88,15 +88,15 @@ public partial class App : Application
     {
         try
         {
-            var appInstance = global::Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
+            var activation = global::Windows.ApplicationModel.AppInstance.GetActivatedEventArgs();
 
             // Windows' own sign-in relaunch is the one launch that passes nothing at all: no
             // argument, and no record to read back. This flag is the only thing that tells it apart
             // from an ordinary start, so the next lines cannot be moved in front of it.
-            if (appInstance is global::Windows.ApplicationModel.Activation.IStartupTaskActivatedEventArgs)
+            if (activation is global::Windows.ApplicationModel.Activation.IStartupTaskActivatedEventArgs)
                 return args.Append("--background").ToArray();
 
-            if (appInstance is global::Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocol)
+            if (activation is global::Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs protocol)
                 return args.Append(protocol.Uri.AbsoluteUri).ToArray();
         }
         catch (Exception) { } // not running with a package identity (loose build): nothing to read
