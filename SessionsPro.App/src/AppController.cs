@@ -289,11 +289,11 @@ sealed class AppController : IDisposable
             {
                 var message = kind switch
                 {
-                    var _ when kind == Warning.NeedsSignIn =>
+                    Warning.NeedsSignIn =>
                         $"The regular Claude is open, so signing in to {profile.DisplayName} would sign in " +
                         "the regular Claude instead.\n\n" +
                         "Quit the regular Claude now, then sign in. Your other accounts keep working.",
-                    var _ when kind == Warning.SigningIn =>
+                    Warning.SigningIn =>
                         $"The regular Claude is open, so signing in to {profile.DisplayName} would sign in " +
                         "the regular Claude instead.\n\n" +
                         "Quit the regular Claude now, then finish signing in. If you already finished, " +
