@@ -12,7 +12,7 @@ internal static class ClaudeWindows
 
     [DllImport( "user32.dll", CharSet = CharSet.Unicode )]
     private static extern nint FindWindowEx( nint parent, nint after,
-        string? classPrefix, string? title );
+        string? className, string? title );
 
     // Zero means nothing is running, not an error: no Claude exists.
     public static uint MainProcessId( Core.Profile profile )
@@ -102,10 +102,10 @@ internal static class ClaudeWindows
 
         try
         {
-            using Process victims = Process.GetProcessById( (int)pid );
+            using Process process = Process.GetProcessById( (int)pid );
             // GetProcessById throws ArgumentException when the id no longer names a running
             // process.
-            victims.Kill( entireProcessTree: true );
+            process.Kill( entireProcessTree: true );
         }
         catch ( ArgumentException )
         {
