@@ -454,10 +454,10 @@ public partial class MainWindow : Window
                 break;
         }
 
-        var licensed0 = license.IsLicensed;
-        KeyEntry.Visibility = licensed0 ? Visibility.Collapsed : Visibility.Visible;
-        BuyButton.Visibility = licensed0 ? Visibility.Collapsed : Visibility.Visible;
-        DeactivateButton.Visibility = licensed0 ? Visibility.Visible : Visibility.Collapsed;
+        var isLicensed = license.IsLicensed;
+        KeyEntry.Visibility = isLicensed ? Visibility.Collapsed : Visibility.Visible;
+        BuyButton.Visibility = isLicensed ? Visibility.Collapsed : Visibility.Visible;
+        DeactivateButton.Visibility = isLicensed ? Visibility.Visible : Visibility.Collapsed;
         ActivateButton.IsEnabled = !license.Busy;
         BuyButton.Content = license.WaitingForPayment ? "Reopen checkout" : $"Buy for {Pricing.Display}";
         LicenseMessage.Text = license.WaitingForPayment ? "Waiting for your payment… finish checkout in your browser."
@@ -502,11 +502,11 @@ public partial class MainWindow : Window
         panel.Children.Clear();
         foreach (var color in Enum.GetValues<ProfileColor>())
         {
-            var hex = (Color)ColorConverter.ConvertFromString(ProfileColors.Hex(color));
+            var fill = (Color)ColorConverter.ConvertFromString(ProfileColors.Hex(color));
             var dot = new Ellipse
             {
                 Width = 26, Height = 26,
-                Fill = new SolidColorBrush(hex),
+                Fill = new SolidColorBrush(fill),
                 Stroke = color == selected ? Brushes.Black : null,
                 StrokeThickness = 2,
             };
@@ -522,8 +522,7 @@ public partial class MainWindow : Window
             };
             swatch.Template = MinimalButtonTemplate();
             // Each swatch's handler picks its own colour.
-            var captured = color;
-            swatch.Click += (_, _) => pick(captured);
+            swatch.Click += (_, _) => pick(color);
             panel.Children.Add(swatch);
         }
     }
