@@ -82,7 +82,7 @@ static class StartupRegistration
     /// <summary>
     /// Whether Windows will start the regular Claude at sign-in. Windows keeps a packaged app's
     /// startup tasks under its package family name (the name of Claude's package folder), one key a
-    /// task, with State 2 for enabled and 4 for enabled by policy.
+    /// task, its State a <see cref="StartupTaskState"/>.
     /// </summary>
     public static bool ClaudeStartsWithWindows(ClaudeInstall claude)
     {
@@ -95,7 +95,8 @@ static class StartupRegistration
             foreach (var name in tasks.GetSubKeyNames())
             {
                 using var task = tasks.OpenSubKey(name);
-                if (task?.GetValue("State") is int state && state is 2 or 4) return true;
+                if (task?.GetValue("State") is int state
+                    && (StartupTaskState)state is StartupTaskState.Enabled or StartupTaskState.EnabledByPolicy) return true;
             }
             return false;
         }
