@@ -51,9 +51,9 @@ public sealed class CodexUsageProvider
                 && tokens.TryGetProperty("access_token", out var token) && token.GetString() is { Length: > 0 } access)
             {
                 var claims = JwtClaims(access);
-                // The id_token is read only for the email; its absence leaves tok as default,
+                // The id_token is read only for the email; its absence leaves idClaims as default,
                 // which the ValueKind checks below treat as no claims.
-                var tok = tokens.TryGetProperty("id_token", out var id) && id.GetString() is { } i
+                var idClaims = tokens.TryGetProperty("id_token", out var id) && id.GetString() is { } i
                           ? JwtClaims(i) : default;
                 // Without a numeric exp claim expiry stays null, and the token is then never
                 // treated as expired locally.
@@ -61,7 +61,7 @@ public sealed class CodexUsageProvider
                     && claims.TryGetProperty("exp", out var exp) && exp.ValueKind == JsonValueKind.Number
                     ? DateTimeOffset.FromUnixTimeSeconds(exp.GetInt64())
                     : null;
-                var email = tok.ValueKind == JsonValueKind.Object && tok.TryGetProperty("email", out var e)
+                var email = idClaims.ValueKind == JsonValueKind.Object && idClaims.TryGetProperty("email", out var e)
                     ? e.GetString()
                     : null;
                 var account = tokens.TryGetProperty("account_id", out var a) ? a.GetString() : null;
