@@ -800,7 +800,7 @@ public partial class MainWindow : Window
 
     private void ShowFolderButton_Click(object sender, RoutedEventArgs e)
     {
-        if (Selected is { DataDirectory: var dir } p && Directory.Exists(dir))
+        if (Selected is { DataDirectory: var dir } && Directory.Exists(dir))
             Process.Start(new ProcessStartInfo("explorer.exe", $"\"{dir}\"") { UseShellExecute = true });
     }
 
